@@ -868,7 +868,7 @@ namespace NemVivors
                     new SkinDef.MeshReplacement
                     {
                         mesh = assetBundle.LoadAsset<Mesh>("Assets/Resources/mdlCommandoDualies_1.asset"),
-                        renderer = renderers[1]
+                        renderer = renderers[0]
                     },
                     };
                 });
