@@ -86,10 +86,8 @@ namespace RoR2
 
     public class UnlockableDef : ScriptableObject { }
 
-    public enum BodyIndex
-    {
-        None = -1,
-    }
+    // A body's place in the catalog; -1 for a body not registered.
+    public enum BodyIndex { }
 
     // Runs callbacks once a resource is available: at once if it already is.
     public class ResourceAvailability
