@@ -57,6 +57,13 @@ namespace NemVivors
                     return;
                 }
             }
+
+            // A shallow copy: the setup is shared, and the fields that ApplyModification sets are
+            // this copy's own.
+            public Modification CopyForModel()
+            {
+                return (Modification)MemberwiseClone();
+            }
         }
 
         private class AppliedModifications
@@ -87,11 +94,9 @@ namespace NemVivors
                 {
                     if (previousModifications != null)
                     {
-                        // This passes LastModelObject, not modelObject. The bone arrays are
-                        // rebuilt and the dictionary entry is removed on the object stored during
-                        // the most recent apply. With one modified model at a time, the two are
-                        // the same object.
-                        ClearSkinModifications(LastModelObject, previousModifications);
+                        // The bone arrays are rebuilt and the dictionary entry is removed on the
+                        // model that is being reskinned, whichever model got accessories last.
+                        ClearSkinModifications(modelObject, previousModifications);
                     }
                     return;
                 }
@@ -154,14 +159,13 @@ namespace NemVivors
         private static void ApplySkinModifications(GameObject modelObject, AppliedModifications modifications)
         {
             CharacterModel characterModel = modelObject.GetComponent<CharacterModel>();
-            // This records which model the accessories were put on, so a later apply of a
-            // different skin clears that same object.
+            // This records the model that accessories were put on most recently.
             LastModelObject = modelObject;
-            // The Modification objects are shared across every model. Their instance, bone and
-            // collider fields hold only the most recent application.
+            // Every model gets its own copy of each Modification, so clearing one model touches
+            // only the instances, bones and colliders that were added to it.
             foreach (Modification modification in ModificationList)
             {
-                ApplyModification(modelObject, characterModel, modification, modifications);
+                ApplyModification(modelObject, characterModel, modification.CopyForModel(), modifications);
             }
         }
 
@@ -379,7 +383,7 @@ namespace NemVivors
         /// This walks the bone list in order, tracking whether each bone descends from targetBone.
         /// It returns the index of the first bone after targetBone that is neither the target nor
         /// one of its descendants, which is the slot just past the target's subtree. If none is
-        /// found it returns Count - 1, one before the end. This assumes that in the list, parents
+        /// found it returns Count, the end of the list. This assumes that in the list, parents
         /// come before their children.
         /// </summary>
         static int FindBoneIndex2(Transform targetBone, List<Transform> BoneList)
@@ -428,7 +432,7 @@ namespace NemVivors
                     continue;
                 }
             }
-            return BoneList.Count-1;
+            return BoneList.Count;
         }
 
         /// <summary>

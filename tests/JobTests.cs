@@ -110,7 +110,16 @@ namespace NemVivors.Tests
             nemmandit.Apply(model);
             Assert.Equal(before.Length + 2, renderer.bones.Length);
             Assert.Equal(2, model.GetComponentsInChildren<DynamicBone>(true).Length);
+
+            // Two models in Nemmandit: switching the earlier one clears that one alone.
+            GameObject otherModel = Program.BuildBody("Bandit2Body", 8).GetComponent<ModelLocator>().modelTransform.gameObject;
+            nemmandit.Apply(otherModel);
             defaultSkin.Apply(model);
+            Assert.Equal(before, Game.BoneNames(renderer));
+            Assert.Empty(model.GetComponentsInChildren<DynamicBone>(true));
+            Assert.Equal(before.Length + 2, otherModel.GetComponentsInChildren<SkinnedMeshRenderer>(true)[0].bones.Length);
+            Assert.Equal(2, otherModel.GetComponentsInChildren<DynamicBone>(true).Length);
+            UnityEngine.Object.Destroy(otherModel);
         }
 
         private static bool IsInSubtree(Transform bone, string rootName)

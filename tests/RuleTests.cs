@@ -29,12 +29,12 @@ namespace NemVivors.Tests
         }
 
         [Fact]
-        public void FindBoneIndex2GivesTheSlotPastTheSubtreeOrCountMinusOneWhenNothingFollows()
+        public void FindBoneIndex2GivesTheSlotPastTheSubtreeOrCountWhenNothingFollows()
         {
             List<Transform> bones = Tree("ROOT", "a", "a1", "b", "b1");
 
             Assert.Equal(3, Game.Call("FindBoneIndex2", bones[1], bones));
-            Assert.Equal(4, Game.Call("FindBoneIndex2", bones[3], bones));
+            Assert.Equal(5, Game.Call("FindBoneIndex2", bones[3], bones));
         }
 
         [Fact]
