@@ -50,7 +50,7 @@ namespace NemVivors
                 prefabpath = PrefabPath;
                 parentname = ParentName;
                 affectsbasemodel = AffectsBaseModel;
-                prefab = assetBundle.LoadAsset<GameObject>(prefabpath) as GameObject;
+                prefab = assetBundle.LoadAsset<GameObject>(prefabpath);
                 if (prefab == null)
                 {
                     Debug.Log($"Asset at {PrefabPath} was not loaded");
@@ -210,7 +210,7 @@ namespace NemVivors
             }
             else
             {
-                Object = Instantiate<GameObject>(modification.prefab, modelObject.transform, false);
+                Object = Instantiate(modification.prefab, modelObject.transform, false);
                 Object.name = Object.name.RemoveCloneNaming();
                 modification.instance = Object;
                 Transform armature = GetArmature(Object);
@@ -615,7 +615,7 @@ namespace NemVivors
             // The skins are added only once the body catalog exists, because every Add method
             // looks up body prefabs and writes into BodyCatalog.skins.
             BodyCatalog.availability.CallWhenAvailable(BodyCatalogInit);
-            HookEndpointManager.Add(typeof(global::RoR2.Language).GetMethod("LoadStrings"), (Action<Action<RoR2.Language>, RoR2.Language>)LanguageLoadStrings);
+            HookEndpointManager.Add(typeof(RoR2.Language).GetMethod("LoadStrings"), (Action<Action<RoR2.Language>, RoR2.Language>)LanguageLoadStrings);
             ReplaceShaders();
             AfterStart();
         }
