@@ -171,7 +171,6 @@ namespace NemVivors
 
         private static void ApplyModification(GameObject modelObject, CharacterModel characterModel, Modification modification, AppliedModifications modifications)
         {
-            string bodyName = modification.bodyname;
             string parentName = modification.parentname;
             // The parent is the existing bone, such as "chest" or "pelvis", that the accessory
             // hangs from. If that bone is not found, parent is null and Instantiate places the
@@ -313,7 +312,6 @@ namespace NemVivors
 
         static void clearModification(Modification modification, GameObject modelObject, AppliedModifications modifications)
         {
-            bool result;
             // Colliders sit on persistent character bones, so they are destroyed one by one.
             // Destroying the accessory would not remove them.
             if (modification.inst_DB_colliders != null)
@@ -342,8 +340,7 @@ namespace NemVivors
             // For base-model accessories, instance and armature are the same object. Destroying it
             // twice in the same frame is harmless in Unity.
             Destroy(modification.instance);
-            result = modifications.OtherModifications.Remove(modification);
-            if (!result) InstanceLogger.LogError("Skin Modification was not removed");
+            if (!modifications.OtherModifications.Remove(modification)) InstanceLogger.LogError("Skin Modification was not removed");
         }
 
         /// <summary>
