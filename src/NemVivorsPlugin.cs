@@ -344,8 +344,8 @@ namespace NemVivors
         }
 
         /// <summary>
-        /// A recursive search for the slot that follows a bone's subtree. It is not called in the
-        /// code shown; ApplyModification uses FindBoneIndex2.
+        /// A recursive search for the slot that follows a bone's subtree. Nothing calls it;
+        /// ApplyModification uses FindBoneIndex2.
         /// </summary>
         static int FindBoneIndex(Transform targetBone, List<Transform> BoneList)
         {
